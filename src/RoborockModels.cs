@@ -11,7 +11,7 @@ namespace SOLNOTEC.Devices
     public static class RoborockModels
     {
         /// <summary>
-        /// Codes whose models support status polling. Matching ignores case.
+        /// Codes whose models have the Max+ suction level (hasMaxPlus). Matching ignores case.
         /// </summary>
         private static readonly HashSet<string> PollSupport = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
@@ -23,8 +23,8 @@ namespace SOLNOTEC.Devices
         };
 
         /// <summary>
-        /// Codes that BuildModels checks when setting the map flag. A code listed here turns maps
-        /// off for every model carrying it.
+        /// Codes that BuildModels checks when setting hasMopOnly. A code listed here turns
+        /// hasMopOnly off for every model carrying it.
         /// </summary>
         private static readonly HashSet<string> MapSupport = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
@@ -32,9 +32,9 @@ namespace SOLNOTEC.Devices
         };
 
         /// <summary>
-        /// Each row is name, category and code, in that order. Category or code may be empty. Code
+        /// Each row is name, family and code, in that order. Family or code may be empty. Code
         /// is the value matched against PollSupport and MapSupport, and a row with an empty code
-        /// never gets maps. Name must be unique, case ignored, or a later row replaces an earlier
+        /// never gets hasMopOnly. Name must be unique, case ignored, or a later row replaces an earlier
         /// one.
         /// </summary>
         private static readonly string[,] Known = new string[,]
@@ -236,17 +236,14 @@ namespace SOLNOTEC.Devices
                 return found;
             }
 
-            // An unknown model gets a fresh, uncached entry on every call, with both polling and
-            // maps switched on, so the driver still tries both features. The name is the stripped
-            // key, not the caller's original string.
-            return new RoborockModel()
-            {
-                name = key,
-                category = string.Empty,
-                code = string.Empty,
-                poll = true,
-                map = true
-            };
+            // An unknown model gets a fresh, uncached entry on every call, with hasMaxPlus and
+            // hasMopOnly both on, so the driver still offers both fan choices. The name is the
+            // stripped key, not the caller's original string.
+            RoborockModel unknown = new RoborockModel();
+            unknown.setName(key);
+            unknown.setMaxPlus(true);
+            unknown.setMopOnly(true);
+            return unknown;
         }
 
         /// <summary>
@@ -259,17 +256,16 @@ namespace SOLNOTEC.Devices
             for (int i = 0; i < Known.GetLength(0); i++)
             {
                 string code = Known[i, 2];
-                // A row's model supports maps only when its code is non-empty and is absent from
-                // MapSupport. Poll support is plain membership of the code in PollSupport. A
+                // A row's model has hasMopOnly only when its code is non-empty and is absent from
+                // MapSupport. hasMaxPlus is plain membership of the code in PollSupport. A
                 // repeated name in Known overwrites the earlier row, so the last row wins.
-                result[Known[i, 0]] = new RoborockModel()
-                {
-                    name = Known[i, 0],
-                    category = Known[i, 1],
-                    code = code,
-                    poll = PollSupport.Contains(code),
-                    map = code.Length > 0 && !MapSupport.Contains(code)
-                };
+                RoborockModel model = new RoborockModel();
+                model.setName(Known[i, 0]);
+                model.setFamily(Known[i, 1]);
+                model.setCode(code);
+                model.setMaxPlus(PollSupport.Contains(code));
+                model.setMopOnly(code.Length > 0 && !MapSupport.Contains(code));
+                result[Known[i, 0]] = model;
             }
             return result;
         }

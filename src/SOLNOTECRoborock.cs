@@ -203,7 +203,7 @@ namespace SOLNOTEC.Devices
                 onError?.Invoke("Roborock " + info.name + " (" + info.productName + " " + info.model + ") isn’t a robot vacuum this driver controls");
                 return;
             }
-            if (info.pv != RoborockCodec.version)
+            if (info.pv != RoborockFrame.cV1)
             {
                 onError?.Invoke("Roborock " + info.name + " (" + info.productName + " " + info.model + ", " + info.pv + ") uses a protocol this driver doesn’t talk yet");
                 return;
@@ -425,7 +425,7 @@ namespace SOLNOTEC.Devices
                 JObject jsonl = new JObject { { "dps", new JObject { { "10001", rpc.ToString(Formatting.None) } } }, { "t", t } };
                 RoborockFrame frame = new RoborockFrame
                 {
-                    version = RoborockCodec.version,
+                    version = RoborockFrame.cV1,
                     seq = ++seqn,
                     random = nextrandom(),
                     timestamp = t,
