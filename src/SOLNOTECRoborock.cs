@@ -387,7 +387,7 @@ namespace SOLNOTEC.Devices
                 if (frame == null || frame.payload == null || frame.payload.Length == 0) return;
                 JObject body = JObject.Parse(Encoding.UTF8.GetString(frame.payload))["dps"] as JObject;
                 if (body == null) return;
-                object jsonl = RoborockCodec.text(body["dps"]);                        // an rpc reply embedded as a JSON string
+                object jsonl = RoborockCodec.text(body[RoborockFrame.pRpcResponse.ToString()]);   // an rpc reply embedded as a JSON string under "102"
                 if (jsonl != null)
                 {
                     JObject inner = JObject.Parse((string)jsonl);
@@ -422,7 +422,7 @@ namespace SOLNOTEC.Devices
                 id = ++cloudId;
                 uint t = (uint)DateTimeOffset.UtcNow.ToUnixTimeSeconds();
                 JObject rpc = new JObject { { "id", id }, { "method", method }, { "params", JToken.FromObject(parameters ?? new object[0]) } };
-                JObject jsonl = new JObject { { "dps", new JObject { { "10001", rpc.ToString(Formatting.None) } } }, { "t", t } };
+                JObject jsonl = new JObject { { "dps", new JObject { { RoborockFrame.pRpcRequest.ToString(), rpc.ToString(Formatting.None) } } }, { "t", t } };
                 RoborockFrame frame = new RoborockFrame
                 {
                     version = RoborockFrame.cV1,
