@@ -31,7 +31,7 @@ namespace RoborockExample
             driver.onError = text => Console.WriteLine("error: " + text);
             driver.onAlert = (vacuum, text) => Console.WriteLine("ALERT " + vacuum.Name + ": " + text);
             driver.onCodeSent = to => Console.WriteLine("a code was mailed to " + to + "; type: code <code>");
-            driver.onToken = token => { saved = token; File.WriteAllText(sessionFile, token); };
+            driver.onToken = token => { saved = token; File.WriteAllText(sessionFile, token); Console.WriteLine("session saved to " + sessionFile); };
 
             CPLLCSDKDeviceListInterlock modes = new CPLLCSDKDeviceListInterlock(new Program(), new SOLNOTECListButtonsDevice { ID = "modes", Name = "Cleaning modes" }, "mode", 4);
             modes.onConsole = Console.WriteLine;

@@ -4,6 +4,7 @@
 using System.Collections.Generic;
 using System.Linq;
 
+#pragma warning disable CS8981      // the driver's files call it by this lower-case name
 public static class ap
 {
     static readonly Dictionary<int, int> slots = new Dictionary<int, int>
