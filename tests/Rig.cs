@@ -22,10 +22,14 @@ namespace RoborockTests
         public string saved = string.Empty;
         private readonly List<SOLNOTECRoborock> drivers = new List<SOLNOTECRoborock>();
 
-        public Rig()
+        static Rig()
         {
             // The stand-in shares this process's thread pool here, as it would not in use.
             ThreadPool.SetMinThreads(32, 32);
+        }
+
+        public Rig()
+        {
             standIn = StandIn.load(Path.Combine(AppContext.BaseDirectory, "standin.json"), 18765, 18883);
             standIn.print = line => { lock (printed) printed.Add(line); };
             standIn.start();

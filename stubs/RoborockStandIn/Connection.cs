@@ -4,6 +4,7 @@ using System;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SOLNOTEC.Devices;
@@ -50,7 +51,7 @@ namespace RoborockStandIn
 
         public static RoborockFrame frame(string version, int protocol, byte[] payload)
         {
-            return new RoborockFrame { version = version, seq = ++seq, random = random(), timestamp = now(), protocol = protocol, payload = payload };
+            return new RoborockFrame { version = version, seq = Interlocked.Increment(ref seq), random = random(), timestamp = now(), protocol = protocol, payload = payload };
         }
 
         /// <summary>The RPC a decoded frame carries under dps "101", or null.</summary>

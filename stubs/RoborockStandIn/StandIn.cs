@@ -2,6 +2,7 @@
 // local listener, in one process on this machine, set up by standin.json and driven by typed
 // commands. It answers in the shapes RoborockCloud, RoborockLocal and SOLNOTECRoborock read.
 using System;
+using System.Buffers;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -12,7 +13,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Buffers;
 using System.Web;
 using MQTTnet;
 using MQTTnet.Protocol;

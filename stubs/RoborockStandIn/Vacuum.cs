@@ -77,7 +77,7 @@ namespace RoborockStandIn
 
         private void finish(int endState)
         {
-            status();
+            tick();
             if (inCleaning != 0 || state == 11) usedSeconds += seconds;
             state = endState;
             inCleaning = 0;
@@ -89,10 +89,16 @@ namespace RoborockStandIn
             push();
         }
 
+        // The cleaning time grows while it cleans.
+        private void tick()
+        {
+            if (state == 5 || state == 11 || state == 18) seconds = (int)(DateTime.UtcNow - cleanStart).TotalSeconds;
+        }
+
+        // The area is 0.2 square metres a second of cleaning.
         private JObject status()
         {
-            // Time and area grow while it cleans: 0.2 square metres a second.
-            if (state == 5 || state == 11 || state == 18) seconds = (int)(DateTime.UtcNow - cleanStart).TotalSeconds;
+            tick();
             return new JObject { { kState, state }, { kBattery, battery }, { kFan, fan }, { kWater, water }, { kRoute, route },
                 { kCleaning, inCleaning }, { kArea, seconds * 200000 }, { kSeconds, seconds }, { kError, error } };
         }
