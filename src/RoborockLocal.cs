@@ -139,12 +139,14 @@ namespace SOLNOTEC.Devices
 
         private void connect() {
             this.onConsole?.Invoke("connect " + this.address);
+            SOLNOTECTcp link = this.tcp; // a later Link replaces it, and this handshake then stands down
             try {
                 // The version that last succeeded is tried first.
                 foreach (string version in this.version == "A01"
                     ? new string[] { "A01", RoborockFrame.cL01 }
                     : new string[] { RoborockFrame.cL01, "A01" }) {
                     lock (this.sync) {
+                        if (this.tcp != link) return;
                         // The nonce falls in 10000 to 32766.
                         this.connectNonce = 10000 + randomNumber() % 22767;
                         this.ackNonce = null;
@@ -156,8 +158,10 @@ namespace SOLNOTEC.Devices
                     // The signal is reset before sending, so a leftover signal from an earlier
                     // attempt cannot count as this hello's reply.
                     this.helloSignal.Reset();
-                    if (!this.tcp?.TxSend(this.codec.encode(hello, true)) ?? true) return;
-                    if (this.helloSignal.WaitOne(5000) && this.ackNonce.HasValue) {
+                    if (!link?.TxSend(this.codec.encode(hello, true)) ?? true) return;
+                    bool answered = this.helloSignal.WaitOne(5000);
+                    if (this.tcp != link) { if (answered) this.helloSignal.Set(); return; } // that answer was the new link's
+                    if (answered && this.ackNonce.HasValue) {
                         // The negotiated version and ack nonce are set before ready, so an RPC
                         // never sees ready with the old framing.
                         lock (this.sync) { this.setVersion(version); this.codec.ackNonce = this.ackNonce; this.setReady(true); } //  set the pair last, after all prerequisites are valid
@@ -201,9 +205,9 @@ namespace SOLNOTEC.Devices
                 while (this.rxBuffer.Count >= (4)) {
                     byte[] all = this.rxBuffer.ToArray();
                     int length = (int) RoborockCodec.read32(all, 0);
-                    // A length over 64 KiB means the stream is out of step, and the only recovery
-                    // is dropping the buffer.
-                    if (length > 65536) { this.rxBuffer.Clear(); return; } // desynced, drop everything
+                    // A length over 64 KiB (or negative, top bit set) means the stream is out of
+                    // step, and the only recovery is dropping the buffer.
+                    if (length > 65536 || length < 0) { this.rxBuffer.Clear(); return; } // desynced, drop everything
 
                     // Partial frame: wait for more bytes.
                     if (all.Length < (4 + length)) return;
