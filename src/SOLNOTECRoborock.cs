@@ -344,7 +344,7 @@ namespace SOLNOTEC.Devices
         private void mqttConnect(SOLNOTECTcp tcp, string failure)
         {
             onConsole?.Invoke("mqttConnect " + failure);
-            if (failure != SOLNOTECMqtt.authScheme && failure != SOLNOTECMqtt.timeoutString) return;
+            if (failure != SOLNOTECMqtt.authScheme) return;      // no CONNACK in time is network trouble, not the credentials
 
             mqttRefused = true;
             onError?.Invoke("Roborock cloud mqtt: " + failure + " — check the account credentials");
@@ -352,7 +352,6 @@ namespace SOLNOTEC.Devices
         private void mqttTransport(SOLNOTECTcp tcp)
         {
             onConsole?.Invoke("mqttTransport");
-            ThreadPool.QueueUserWorkItem(delegate { mqttReconnect(tcp); });
             lock (_dictl)
             {
                 if (disposed || mqttRefused || tcp != mqttTcp) return;

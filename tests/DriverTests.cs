@@ -1,8 +1,13 @@
+using System;
+using System.Collections.Generic;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using SOLNOTEC.BaseClass;
 using SOLNOTEC.Devices;
+using SOLNOTEC.Support;
 using Xunit;
 
 namespace RoborockTests
@@ -132,6 +137,29 @@ namespace RoborockTests
                 SOLNOTECRoborock refused = rig.connect();
                 Assert.True(refused.Link(Rig.email, string.Empty, otherKeys.ToString()));
                 Rig.waitFor(() => refused.mqttWasRefused);
+
+                // A broker that drops each link is tried again after a pause, not at once.
+                int links = 0;
+                using (TcpListener dropping = new TcpListener(IPAddress.Loopback, 0))
+                {
+                    dropping.Start();
+                    new Thread(() => { try { while (true) { dropping.AcceptTcpClient().Dispose(); Interlocked.Increment(ref links); } } catch (Exception) { } }) { IsBackground = true }.Start();
+                    Assert.True(rig.connect().Link(Rig.email, string.Empty, rig.savedWithBroker(dropping)));
+                    Thread.Sleep(2000);
+                    Assert.Equal(1, links);
+                }
+
+                // One that never answers the CONNECT is not taken for refused credentials.
+                using (TcpListener silent = new TcpListener(IPAddress.Loopback, 0))
+                {
+                    silent.Start();
+                    SOLNOTECRoborock waiting = rig.connect();
+                    List<string> console = new List<string>();
+                    waiting.setConsole(line => { lock (console) console.Add(line); });
+                    Assert.True(waiting.Link(Rig.email, string.Empty, rig.savedWithBroker(silent)));
+                    Rig.waitFor(() => { lock (console) return console.Contains("mqttConnect " + SOLNOTECMqtt.timeoutString); }, 15);
+                    Assert.False(waiting.mqttWasRefused);
+                }
             }
         }
 

@@ -2,8 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using System.Threading;
+using Newtonsoft.Json.Linq;
 using RoborockStandIn;
 using SOLNOTEC.BaseClass;
 using SOLNOTEC.Devices;
@@ -73,6 +76,14 @@ namespace RoborockTests
             DateTime deadline = DateTime.UtcNow.AddSeconds(seconds);
             while (!done() && DateTime.UtcNow < deadline) Thread.Sleep(50);
             Assert.True(done());
+        }
+
+        /// <summary>The saved session with its MQTT address pointed at another broker.</summary>
+        public string savedWithBroker(TcpListener broker)
+        {
+            JObject session = JObject.Parse(saved);
+            session["mqtt"] = "tcp://127.0.0.1:" + ((IPEndPoint)broker.LocalEndpoint).Port;
+            return session.ToString();
         }
 
         public bool wasAdded(string duid)
