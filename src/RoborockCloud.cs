@@ -74,6 +74,8 @@ namespace SOLNOTEC.Devices
                 // Saved data belongs to one account; a different email means start clean.
                 if (works == null || !works.email.Equals(email ?? string.Empty, StringComparison.OrdinalIgnoreCase))
                     works = new RoborockSession { email = email ?? string.Empty };
+                // The two-minute code window belongs to the account it was sent for.
+                if (!works.email.Equals(session.email, StringComparison.OrdinalIgnoreCase)) codeSentUtc = DateTime.MinValue;
 
                 // A fresh random id is made once per account and then kept, so sendNonceId stays
                 // stable between saves.
@@ -106,9 +108,10 @@ namespace SOLNOTEC.Devices
                 }
 
                 // Tried per region; any answer other than 200 and 3030 is final.
+                JObject sent = null;
                 foreach (string baseUrl in basesInOrder())
                 {
-                    JObject sent = postJson(baseUrl, "/api/v3/app/user/send-code", appHeaders(), new[]
+                    sent = postJson(baseUrl, "/api/v3/app/user/send-code", appHeaders(), new[]
                     {
                         "phone", session.email,
                         "queryMethod", "EMAIL_ACCOUNT",
@@ -121,8 +124,8 @@ namespace SOLNOTEC.Devices
                     if (answer == 200) { session.baseUrl = baseUrl; codeSentUtc = DateTime.UtcNow; return true; }
                     if (answer != 3030) return fail(sent, "send code");
                 }
-                // Reached only when every region answered 3030.
-                return fail(null, "send code");
+                // Reached only when every region answered 3030: the last answer says why.
+                return fail(sent, "send code");
             }
         }
 

@@ -76,7 +76,8 @@ namespace SOLNOTEC.Devices
             frame.timestamp = read32(data, offset + 11);
             frame.protocol  = (data[offset + 15] << 8) | data[offset + 16];
             // Lengths 17 and 21 (header, or header plus CRC) are treated as header-only frames and
-            // return with a null payload.
+            // return with a null payload; the 21-byte form must pass its CRC.
+            if (length == 21 && read32(data, offset + 17) != crc32(data, offset, 17)) return null;
             if (length == 17 || length == 21) return frame;
 
             int bodyLen = (data[offset + 17] << 8) | data[offset + 18];

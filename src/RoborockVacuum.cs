@@ -504,7 +504,7 @@ namespace SOLNOTEC.Devices
             onConsole?.Invoke(sLogPrefix + Name + sLogStart + program); if (status == SOLNOTECApplianceStatus.paused) { execute(inCleaning == 3 ? sRpcContinue : sRpcStart, null); return; }
             // A program that names a known room starts cleaning of that one segment, once. Any
             // other program starts a whole-home clean.
-            int i; if (rooms.TryGetValue(program, out i)) { execute(sRpcSegment, new object[] { new { segments = new[] { i }, repeat = 1 } }); return; }
+            int i; bool room; lock (sync) { room = rooms.TryGetValue(program, out i); } if (room) { execute(sRpcSegment, new object[] { new { segments = new[] { i }, repeat = 1 } }); return; }
             execute(sRpcStart, null);
         }
         public override void setStop()
