@@ -248,7 +248,7 @@ namespace SOLNOTEC.Devices
                     info.duid          = RoborockCodec.text(entry["duid"]) ?? string.Empty;
                     info.name          = RoborockCodec.text(entry["name"]) ?? string.Empty;
                     info.localKey      = RoborockCodec.text(entry["localKey"]) ?? string.Empty;
-                    info.pv            = RoborockCodec.text(entry["pv"]) ?? "1.0";
+                    info.pv            = RoborockCodec.text(entry["pv"]) ?? RoborockFrame.cV1;
                     info.model         = RoborockCodec.text(product != null ? product["model"] : null) ?? string.Empty;
                     info.productName   = RoborockCodec.text(product != null ? product["name"]  : null) ?? string.Empty;
                     info.serialNumber  = RoborockCodec.text(entry["sN"]) ?? string.Empty;

@@ -103,7 +103,7 @@ namespace SOLNOTEC.Devices
         private byte[] encrypt(RoborockFrame frame, byte[] data) {
             // A01 frames use AES-GCM with additional data tied to the connection nonces. Every
             // other version uses AES-ECB.
-            if (frame.version == "A01")
+            if (frame.version == RoborockFrame.cA01)
                 return SOLNOTECAesGcm.encrypt(this.gcmKey(frame.timestamp), gcmIv(frame), data, this.additionalData(frame));
 
             using (Aes aes = aesEcb(this.ecbKey(frame.timestamp), PaddingMode.PKCS7))
@@ -114,7 +114,7 @@ namespace SOLNOTEC.Devices
 
         private byte[] decrypt(RoborockFrame frame, byte[] data) {
             try {
-                if (frame.version == "A01")
+                if (frame.version == RoborockFrame.cA01)
                     return SOLNOTECAesGcm.decrypt(this.gcmKey(frame.timestamp), gcmIv(frame), data, this.additionalData(frame));
 
                 using (Aes aes = aesEcb(this.ecbKey(frame.timestamp), PaddingMode.PKCS7))
@@ -188,7 +188,7 @@ namespace SOLNOTEC.Devices
                 Buffer.BlockCopy(data, (11), body, 0, bodyLen);
 
                 byte[] json;
-                if (version == "A01") {
+                if (version == RoborockFrame.cA01) {
                     using (SHA256 sha = SHA256.Create()) {
                         byte[] key = sha.ComputeHash(Encoding.ASCII.GetBytes("<broadcast-key>"));
                         byte[] iv = new byte[12];

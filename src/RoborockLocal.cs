@@ -97,7 +97,7 @@ namespace SOLNOTEC.Devices
                 long t = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
                 // The RPC JSON travels as a string under dps key "101", alongside "t" in Unix
                 // seconds.
-                JObject inner = new JObject { { "dps", new JObject { { "101", req.ToString(Formatting.None) } } }, { "t", t } };
+                JObject inner = new JObject { { "dps", new JObject { { RoborockFrame.pRpcRequest.ToString(), req.ToString(Formatting.None) } } }, { "t", t } };
                 byte[] message = Encoding.UTF8.GetBytes(inner.ToString(Formatting.None));
                 packet = this.codec.encode(this.makeFrame(RoborockFrame.pGeneralRequest, message), true);
                 // The id is registered before sending so that a response arriving immediately is
@@ -142,9 +142,9 @@ namespace SOLNOTEC.Devices
             SOLNOTECTcp link = this.tcp; // a later Link replaces it, and this handshake then stands down
             try {
                 // The version that last succeeded is tried first.
-                foreach (string version in this.version == "A01"
-                    ? new string[] { "A01", RoborockFrame.cL01 }
-                    : new string[] { RoborockFrame.cL01, "A01" }) {
+                foreach (string version in this.version == RoborockFrame.cA01
+                    ? new string[] { RoborockFrame.cA01, RoborockFrame.cL01 }
+                    : new string[] { RoborockFrame.cL01, RoborockFrame.cA01 }) {
                     lock (this.sync) {
                         if (this.tcp != link) return;
                         // The nonce falls in 10000 to 32766.

@@ -273,7 +273,7 @@ namespace SOLNOTEC.Devices
         {
             onConsole?.Invoke("startListener");
             if (discovery != null || disposed) return;
-            discovery = new SOLNOTECUdpListener(58866);
+            discovery = new SOLNOTECUdpListener(RoborockLocal.cBroadcastPort);
             discovery.onConsole = this.onConsole;
             discovery.onException = this.onException;
             discovery.onDataBytes = discoverRecv;
@@ -428,7 +428,7 @@ namespace SOLNOTEC.Devices
                     seq = ++seqn,
                     random = nextrandom(),
                     timestamp = t,
-                    protocol = 101,
+                    protocol = RoborockFrame.pRpcRequest,
                     payload = Encoding.UTF8.GetBytes(jsonl.ToString(Formatting.None))
                 };
                 body = codec.encode(frame, false);
