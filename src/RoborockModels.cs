@@ -13,7 +13,7 @@ namespace SOLNOTEC.Devices
         /// <summary>
         /// Codes whose models have the Max+ suction level (hasMaxPlus). Matching ignores case.
         /// </summary>
-        private static readonly HashSet<string> PollSupport = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+        private static readonly HashSet<string> MaxPlusCodes = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
             ap.kn(1550884947), ap.kn(1550884935), ap.kn(1550884936), ap.kn(1550885048), ap.kn(1550885037), ap.kn(1550885018), ap.kn(1550885003), ap.kn(1550885116), ap.kn(1550885101), ap.kn(1550885082), ap.kn(1550885068), ap.kn(1550888764),
             ap.kn(1550888737), ap.kn(1550888723), ap.kn(1550888709), ap.kn(1550888823), ap.kn(1550888806), ap.kn(1550888791), ap.kn(1550888773), ap.kn(1550888883), ap.kn(1550888871), ap.kn(1550888854), ap.kn(1550888838), ap.kn(1550888948),
@@ -26,14 +26,14 @@ namespace SOLNOTEC.Devices
         /// Codes that BuildModels checks when setting hasMopOnly. A code listed here turns
         /// hasMopOnly off for every model carrying it.
         /// </summary>
-        private static readonly HashSet<string> MapSupport = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+        private static readonly HashSet<string> NoMopOnlyCodes = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
             ap.kn(1550888303), ap.kn(1550888275), ap.kn(1550888260), ap.kn(1550888265), ap.kn(1550888358), ap.kn(1550888360), ap.kn(1550888939), ap.kn(1550888953), ap.kn(1550888346), ap.kn(1550888333), ap.kn(1550888445), ap.kn(1550888430)
         };
 
         /// <summary>
         /// Each row is name, family and code, in that order. Family or code may be empty. Code
-        /// is the value matched against PollSupport and MapSupport, and a row with an empty code
+        /// is the value matched against MaxPlusCodes and NoMopOnlyCodes, and a row with an empty code
         /// never gets hasMopOnly. Name must be unique, case ignored, or a later row replaces an earlier
         /// one.
         /// </summary>
@@ -195,7 +195,7 @@ namespace SOLNOTEC.Devices
         };
 
         /// <summary>
-        /// This initializer must stay below PollSupport, MapSupport and Known. Static fields
+        /// This initializer must stay below MaxPlusCodes, NoMopOnlyCodes and Known. Static fields
         /// initialize in textual order, so if it moved above them, BuildModels would read null
         /// tables and the type initializer would throw.
         /// </summary>
@@ -257,14 +257,14 @@ namespace SOLNOTEC.Devices
             {
                 string code = Known[i, 2];
                 // A row's model has hasMopOnly only when its code is non-empty and is absent from
-                // MapSupport. hasMaxPlus is plain membership of the code in PollSupport. A
+                // NoMopOnlyCodes. hasMaxPlus is plain membership of the code in MaxPlusCodes. A
                 // repeated name in Known overwrites the earlier row, so the last row wins.
                 RoborockModel model = new RoborockModel();
                 model.setName(Known[i, 0]);
                 model.setFamily(Known[i, 1]);
                 model.setCode(code);
-                model.setMaxPlus(PollSupport.Contains(code));
-                model.setMopOnly(code.Length > 0 && !MapSupport.Contains(code));
+                model.setMaxPlus(MaxPlusCodes.Contains(code));
+                model.setMopOnly(code.Length > 0 && !NoMopOnlyCodes.Contains(code));
                 result[Known[i, 0]] = model;
             }
             return result;

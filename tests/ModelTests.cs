@@ -11,17 +11,17 @@ namespace RoborockTests
         [Fact]
         public void aReportedModelGivesItsCatalogueFanChoices()
         {
-            // code in PollSupport and not in MapSupport: Max+ and the mop-only name
+            // code in MaxPlusCodes and not in NoMopOnlyCodes: Max+ and the mop-only name
             RoborockVacuum vacuum = new RoborockVacuum(new RoborockDeviceInfo { model = RoborockInfo.modelStart + ap.kn(1550886953) });
             Assert.Equal(ap.kn(1550886943), vacuum.model.family);
             Assert.Equal(new[] { maxPlus, mopOnly }, vacuum.modes[0].choices.Skip(4));
         }
 
         [Theory]
-        [InlineData(1550888403, false, false)]     // code in MapSupport only
+        [InlineData(1550888403, false, false)]     // code in NoMopOnlyCodes only
         [InlineData(1550887199, true, false)]      // code in both
         [InlineData(1550887999, false, false)]     // empty code
-        public void cataloguedFlagsFollowPollAndMapSupport(int name, bool hasMaxPlus, bool hasMopOnly)
+        public void cataloguedFlagsFollowMaxPlusAndNoMopOnlyCodes(int name, bool hasMaxPlus, bool hasMopOnly)
         {
             RoborockModel model = RoborockModels.find(" " + RoborockInfo.modelStart + ap.kn(name).ToUpperInvariant());
             Assert.Equal(ap.kn(name), model.name);
