@@ -63,26 +63,26 @@ namespace SOLNOTEC.Devices
             onConsole?.Invoke("Loading cloud session for " + email);
             lock (gate)
             {
-                RoborockSession works = null;
+                RoborockSession loaded = null;
                 try
                 {
                     if (!string.IsNullOrEmpty(saved))
-                        works = JsonConvert.DeserializeObject<RoborockSession>(saved);
+                        loaded = JsonConvert.DeserializeObject<RoborockSession>(saved);
                 }
                 catch (Exception bad) { onException?.Invoke("load cloud session", bad); }
 
                 // Saved data belongs to one account; a different email means start clean.
-                if (works == null || !works.email.Equals(email ?? string.Empty, StringComparison.OrdinalIgnoreCase))
-                    works = new RoborockSession { email = email ?? string.Empty };
+                if (loaded == null || !loaded.email.Equals(email ?? string.Empty, StringComparison.OrdinalIgnoreCase))
+                    loaded = new RoborockSession { email = email ?? string.Empty };
                 // The two-minute code window belongs to the account it was sent for.
-                if (!works.email.Equals(session.email, StringComparison.OrdinalIgnoreCase)) codeSentUtc = DateTime.MinValue;
+                if (!loaded.email.Equals(session.email, StringComparison.OrdinalIgnoreCase)) codeSentUtc = DateTime.MinValue;
 
                 // A fresh random id is made once per account and then kept, so sendNonceId stays
                 // stable between saves.
-                if (string.IsNullOrEmpty(works.deviceId))
-                    works.deviceId = randomString(22);
+                if (string.IsNullOrEmpty(loaded.deviceId))
+                    loaded.deviceId = randomString(22);
 
-                session = works;
+                session = loaded;
             }
         }
 
@@ -149,10 +149,10 @@ namespace SOLNOTEC.Devices
                 string sentNonce = RoborockCodec.text(nonce?["data"]?["nonce"]);
                 if (string.IsNullOrEmpty(sentNonce)) return fail(nonce, "send nonce");
 
-                JObject magic = getJson(baseUrl, "/api/v3/app/user/verifyCode", null)
+                JObject verify = getJson(baseUrl, "/api/v3/app/user/verifyCode", null)
                              ?? getJson(baseUrl, "/api/v3/app/verifyCode", null);
-                string phoneHash = RoborockCodec.text(magic?["data"]?["phoneHash"]) ?? "YOUR_PHONE_HASH";
-                string phoneSalt = RoborockCodec.text(magic == null ? null : magic["data"]?["salt"]) ?? "YOUR_PHONE_SALT";
+                string phoneHash = RoborockCodec.text(verify?["data"]?["phoneHash"]) ?? "YOUR_PHONE_HASH";
+                string phoneSalt = RoborockCodec.text(verify == null ? null : verify["data"]?["salt"]) ?? "YOUR_PHONE_SALT";
 
                 var extra = appHeaders();
                 extra["x-mercy-sk"]  = clientId;

@@ -107,8 +107,8 @@ namespace SOLNOTEC.Devices
                 return SOLNOTECAesGcm.encrypt(this.gcmKey(frame.timestamp), gcmIv(frame), data, this.additionalData(frame));
 
             using (Aes aes = aesEcb(this.ecbKey(frame.timestamp), PaddingMode.PKCS7))
-            using (ICryptoTransform decryptor = aes.CreateEncryptor()) {
-                return decryptor.TransformFinalBlock(data, 0, data.Length);
+            using (ICryptoTransform encryptor = aes.CreateEncryptor()) {
+                return encryptor.TransformFinalBlock(data, 0, data.Length);
             }
         }
 
@@ -200,8 +200,8 @@ namespace SOLNOTEC.Devices
                 }
                 else {
                     using (Aes aes = aesEcb(Encoding.ASCII.GetBytes("<broadcast-key>"), PaddingMode.PKCS7))
-                    using (ICryptoTransform d = aes.CreateDecryptor()) {
-                        json = d.TransformFinalBlock(body, 0, body.Length);
+                    using (ICryptoTransform decryptor = aes.CreateDecryptor()) {
+                        json = decryptor.TransformFinalBlock(body, 0, body.Length);
                     }
                 }
                 // A null result from the GCM helper is treated like a decryption failure.

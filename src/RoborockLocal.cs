@@ -21,10 +21,10 @@ namespace SOLNOTEC.Devices
         public RoborockLocal(string localKey) { codec = new RoborockCodec(localKey); }
         string _address = string.Empty;
         public string address { get { return _address; } }
-        void setAddress(string b) { this._address = b; }
+        void setAddress(string value) { this._address = value; }
         string _version = string.Empty;
         public string version { get { return this._version; } }
-        void setVersion(string b) { this._version = b; }
+        void setVersion(string value) { this._version = value; }
         #region Console
         public Action<string> onConsole;
         public Action<string, Exception> onException;
@@ -44,7 +44,7 @@ namespace SOLNOTEC.Devices
         SOLNOTECTimer pingTimer;
         SOLNOTECTimer staleTimer;
         public bool isReady { get { return _isReady; } }
-        void setReady(bool b) { this._isReady = b; }
+        void setReady(bool value) { this._isReady = value; }
         #endregion
         #region RPC
         readonly List<byte> rxBuffer = new List<byte>();

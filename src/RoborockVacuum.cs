@@ -180,10 +180,10 @@ namespace SOLNOTEC.Devices
         };
 
         public RoborockDeviceInfo info { get; private set; }
-        private void assignInfo(RoborockDeviceInfo b) { info = b; }
+        private void assignInfo(RoborockDeviceInfo value) { info = value; }
         
         public RoborockModel model { get; private set; }
-        private void assignModel(RoborockModel b) { model = b; }
+        private void assignModel(RoborockModel value) { model = value; }
         
         /// <summary>
         /// -1 means no state has been read yet. updateState shows it as unknown with empty text.
@@ -195,17 +195,17 @@ namespace SOLNOTEC.Devices
         /// </summary>
         public string productName { get { return info.productName.Length > 0 ? info.productName : (sProductPrefix + model.name).Trim(); } }
         public int battery { get; private set; }
-        private void assignBattery(int b) { battery = b; }
+        private void assignBattery(int value) { battery = value; }
 
         public int state { get { return stateCode; } }
         public int error { get { return errorCode; } }
         public double areaCleaned { get; private set; }
-        private void assignArea(double b) { areaCleaned = b; }
+        private void assignArea(double value) { areaCleaned = value; }
         public int secondsCleaned { get; private set; }
-        private void assignSeconds(int b) { secondsCleaned = b; }
+        private void assignSeconds(int value) { secondsCleaned = value; }
         
         public Dictionary<string, int> consumables { get; private set; } = new Dictionary<string, int>();
-        private void assignConsumables(Dictionary<string, int> b) { consumables = b; }
+        private void assignConsumables(Dictionary<string, int> value) { consumables = value; }
 
         public RoborockVacuum(RoborockDeviceInfo info)
         {
@@ -251,23 +251,23 @@ namespace SOLNOTEC.Devices
         {
             // Choices always include 101 through 104. 108 is added only for models with
             // hasMaxPlus, and 105 comes last under the name the model calls for.
-            var b = new List<string> { sSpeed101, sSpeed102, sSpeed103, sSpeed104 };
-            if (model.hasMaxPlus) { b.Add(sSpeed108); }
-            b.Add(model.hasMopOnly ? sSpeed105MopOnly : sSpeed105); return b;
+            var choices = new List<string> { sSpeed101, sSpeed102, sSpeed103, sSpeed104 };
+            if (model.hasMaxPlus) { choices.Add(sSpeed108); }
+            choices.Add(model.hasMopOnly ? sSpeed105MopOnly : sSpeed105); return choices;
         }
 
-        private string fanName(int b)
+        private string fanName(int power)
         {
             // 105 is resolved before the table lookup, because two names map to 105 and the model
             // decides which one is shown.
-            if (b == 105) { return model.hasMopOnly ? sSpeed105MopOnly : sSpeed105; }
-            string d = fanSpeeds.FirstOrDefault(entry => entry.Value == b).Key;
-            if (d != null) { return d; }
+            if (power == 105) { return model.hasMopOnly ? sSpeed105MopOnly : sSpeed105; }
+            string name = fanSpeeds.FirstOrDefault(entry => entry.Value == power).Key;
+            if (name != null) { return name; }
             // Values not in fanSpeeds fall into bands: up to 40, up to 60, up to 77, and above.
             // For example 50 shows as the 102 name and 90 as the 104 name.
-            if (b <= 40) { return sSpeed101; }
-            if (b <= 60) { return sSpeed102; }
-            if (b <= 77) { return sSpeed103; }
+            if (power <= 40) { return sSpeed101; }
+            if (power <= 60) { return sSpeed102; }
+            if (power <= 77) { return sSpeed103; }
             return sSpeed104;
         }
 
@@ -283,26 +283,26 @@ namespace SOLNOTEC.Devices
             return new List<string> { sWater200, sWater201, sWater202, sWater203, sWater250 };
         }
 
-        private int waterValue(string b)
+        private int waterValue(string choice)
         {
             // On the fine scale the named levels map to 225, 235 and 245. Otherwise they map to
             // 201, 202 and 203. Unknown or null choices send 200.
-            if (b == sWater201) { return hasFineWater() ? 225 : 201; }
-            if (b == sWater202) { return hasFineWater() ? 235 : 202; }
-            if (b == sWater203) { return hasFineWater() ? 245 : 203; }
-            if (b == sWater250) { return 250; }
+            if (choice == sWater201) { return hasFineWater() ? 225 : 201; }
+            if (choice == sWater202) { return hasFineWater() ? 235 : 202; }
+            if (choice == sWater203) { return hasFineWater() ? 245 : 203; }
+            if (choice == sWater250) { return 250; }
             return 200;
         }
 
-        private string waterName(int b)
+        private string waterName(int mode)
         {
             // Values up to 200 show as the 200 level. Between 201 and 219, 208 and 209 have their
             // own names, and unlisted codes show as the 203 level. Above 220, the bands run up to
             // 227, up to 237, up to 247, and above. For example 230 shows as the 202 level.
-            if (b <= 200) { return sWater200; }
-            if (b < 220)
+            if (mode <= 200) { return sWater200; }
+            if (mode < 220)
             {
-                switch (b)
+                switch (mode)
                 {
                     case 201: return sWater201;
                     case 202: return sWater202;
@@ -311,9 +311,9 @@ namespace SOLNOTEC.Devices
                     default: return sWater203;
                 }
             }
-            if (b <= 227) { return sWater201; }
-            if (b <= 237) { return sWater202; }
-            if (b <= 247) { return sWater203; }
+            if (mode <= 227) { return sWater201; }
+            if (mode <= 237) { return sWater202; }
+            if (mode <= 247) { return sWater203; }
             return sWater250;
         }
 
@@ -323,29 +323,29 @@ namespace SOLNOTEC.Devices
             // A status reply may arrive as an array whose first element holds the fields, or as a
             // bare object. Any other shape, including an empty array or null, is ignored and
             // returns false.
-            JToken jsn = status is JArray arr && arr.Count > 0 ? arr[0] : status;
-            if (jsn?.Type != JTokenType.Object) { return false; }
-            lock (sync) { return applyStatus((JObject)jsn); }
+            JToken fields = status is JArray arr && arr.Count > 0 ? arr[0] : status;
+            if (fields?.Type != JTokenType.Object) { return false; }
+            lock (sync) { return applyStatus((JObject)fields); }
         }
 
-        private bool applyStatus(JObject b)
+        private bool applyStatus(JObject values)
         {
             // This snapshot is taken before any field changes. The return value compares it with
             // the snapshot taken after, so callers learn whether anything visible changed,
             // including availability.
-            var c = string.Format(sSnapshotFormat, ToString(), isAvailable);
+            var before = string.Format(sSnapshotFormat, ToString(), isAvailable);
             // Each reading keeps its previous value when the key is absent or not numeric, so a
             // partial reply never resets fields it does not mention.
-            stateCode = readInt(b, sKeyState, sKeyStateAlt) ?? stateCode;
-            assignBattery(readInt(b, sKeyBattery, sKeyBatteryAlt) ?? battery);
-            fanPower = readInt(b, sKeyFan, sKeyFanAlt) ?? fanPower; waterMode = readInt(b, sKeyWater, sKeyWaterAlt) ?? waterMode;
-            mopRoute = readInt(b, sKeyRoute, null) ?? mopRoute; inCleaning = readInt(b, sKeyCleaning, null) ?? inCleaning;
-            var area = readInt(b, sKeyArea, null); var seconds = readInt(b, sKeySeconds, null);
+            stateCode = readInt(values, sKeyState, sKeyStateAlt) ?? stateCode;
+            assignBattery(readInt(values, sKeyBattery, sKeyBatteryAlt) ?? battery);
+            fanPower = readInt(values, sKeyFan, sKeyFanAlt) ?? fanPower; waterMode = readInt(values, sKeyWater, sKeyWaterAlt) ?? waterMode;
+            mopRoute = readInt(values, sKeyRoute, null) ?? mopRoute; inCleaning = readInt(values, sKeyCleaning, null) ?? inCleaning;
+            var area = readInt(values, sKeyArea, null); var seconds = readInt(values, sKeySeconds, null);
             // The raw area is divided by 1,000,000 and rounded to one decimal, for example
             // 25,340,000 gives 25.3.
             if (area.HasValue) { assignArea(Math.Round(area.Value / 1000000.0, 1)); }
             if (seconds.HasValue) { assignSeconds(seconds.Value); }
-            var err = readInt(b, sKeyError, sKeyErrorAlt);
+            var err = readInt(values, sKeyError, sKeyErrorAlt);
             // An alert fires only when the error code changes to a nonzero value. Repeating the
             // same code stays silent, and a change to 0 clears the code without raising an alert.
             if (err.HasValue && err.Value != errorCode)
@@ -363,11 +363,11 @@ namespace SOLNOTEC.Devices
             }
             // The water mode is added the first time a reply carries the water key, and never
             // added twice. After that, updateState refreshes its choices and value.
-            if (b[sKeyWater] != null)
+            if (values[sKeyWater] != null)
             {
                 if (!modes.Any(m => m.id == sWaterModeId)) { modes.Add(new SOLNOTECApplianceMode { id = sWaterModeId, name = sWaterModeName, choices = waterChoices() }); }
             }
-            if (b[sKeyRoute] != null)
+            if (values[sKeyRoute] != null)
             {
                 // The route mode offers only a subset of mopRoutes. 302 and 306 can still be shown
                 // as the current value when the robot reports them, but they cannot be chosen
@@ -378,7 +378,7 @@ namespace SOLNOTEC.Devices
             // State code 101 marks the robot unavailable. Any other code, including an unchanged
             // one, marks it available again.
             isAvailable = (stateCode != 101);
-            updateState(); return string.Format(sSnapshotFormat, ToString(), isAvailable) != c;
+            updateState(); return string.Format(sSnapshotFormat, ToString(), isAvailable) != before;
         }
 
         public void applyRooms(JToken mapping,  Dictionary<string, string> names)
@@ -476,25 +476,25 @@ namespace SOLNOTEC.Devices
             parts.Add(sDetailsPrefix + productName + sModelOpen + info.model + sModelClose); details = parts;
         }
 
-        private static bool isCleaning(int b)
+        private static bool isCleaning(int code)
         {
-            switch (b)
+            switch (code)
             {
                 case 5: case 7: case 11: case 16: case 17: case 18: return true;
                 // Codes 6301 through 6309 count as cleaning. 6310 does not, though updateState
                 // still treats it as running.
-                default: return b >= 6301 && !(b > 6309);
+                default: return code >= 6301 && !(code > 6309);
             }
         }
 
-        private static int? readInt(JObject b, string d, string e)
+        private static int? readInt(JObject values, string key, string altKey)
         {
             // The primary key wins whenever it is present. The alternate key is read only when the
             // primary is missing.
-            var k = b[d] ?? (e == null ? null : b[e]);
+            var token = values[key] ?? (altKey == null ? null : values[altKey]);
             // Integer and float values are rounded to int, for example 77.6 gives 78. Math.Round
             // uses banker's rounding, so 2.5 gives 2. Strings, booleans and nulls yield null.
-            return (k?.Type == JTokenType.Integer || k?.Type == JTokenType.Float) ? (int)Math.Round(k.Value<double>()) : default(int?);
+            return (token?.Type == JTokenType.Integer || token?.Type == JTokenType.Float) ? (int)Math.Round(token.Value<double>()) : default(int?);
         }
 
         public override void setStart()
@@ -527,26 +527,26 @@ namespace SOLNOTEC.Devices
         }
         public override void setMode(string id, string choice)
         {
-            onConsole?.Invoke(sLogPrefix + Name + sLogMode + id + sLogModeChoice + choice); int c;
+            onConsole?.Invoke(sLogPrefix + Name + sLogMode + id + sLogModeChoice + choice); int value;
             // Unknown suction or route choices send nothing. Water always sends a value, because
             // waterValue falls back to 200.
-            if (id == sSuctionModeId) { if (fanSpeeds.TryGetValue(choice ?? string.Empty, out c)) { execute(sRpcFan, new[] { c }); } }
+            if (id == sSuctionModeId) { if (fanSpeeds.TryGetValue(choice ?? string.Empty, out value)) { execute(sRpcFan, new[] { value }); } }
             else if (id == sWaterModeId) { execute(sRpcWater, new[] { waterValue(choice) }); }
-            else if (id == sRouteModeId) { if (mopRoutes.TryGetValue(choice ?? string.Empty, out c)) { execute(sRpcRoute, new[] { c }); } }
+            else if (id == sRouteModeId) { if (mopRoutes.TryGetValue(choice ?? string.Empty, out value)) { execute(sRpcRoute, new[] { value }); } }
         }
-        private void execute(string b, object d)
+        private void execute(string method, object parameters)
         {
-            onConsole?.Invoke(sLogPrefix + Name + sLogSend + b); if (send == null) { return; }
+            onConsole?.Invoke(sLogPrefix + Name + sLogSend + method); if (send == null) { return; }
             // Resetting this before a new clean means "finished" only reflects a run that cleaning
             // states have been seen in since this start.
-            if (b == sRpcStart || b == sRpcSegment) { cleaningStarted = false; }
+            if (method == sRpcStart || method == sRpcSegment) { cleaningStarted = false; }
             // Right after each command the status is polled again and applied, so the shown state
             // follows the command without waiting for the next poll. The command's own reply is
             // not used.
-            send(b, d); apply(send(sRpcStatus, null)); onChanged?.Invoke(this);
+            send(method, parameters); apply(send(sRpcStatus, null)); onChanged?.Invoke(this);
         }
 
         public override string ToString() { return string.Format(sStatusFormat, Name, statusText, battery, errorCode, fanPower, waterMode, mopRoute, areaCleaned, secondsCleaned, program); }
-        private bool isCurrentRoute(KeyValuePair<string, int> b) { return b.Value == mopRoute; }
+        private bool isCurrentRoute(KeyValuePair<string, int> route) { return route.Value == mopRoute; }
     }
 }

@@ -38,7 +38,7 @@ namespace SOLNOTEC.Devices
         private SOLNOTECPolling polling;
         private SOLNOTECUdpListener discovery;
         private volatile bool disposed;
-        private readonly HashSet<string> loadingMaps = new HashSet<string>();
+        private readonly HashSet<string> pushedDevices = new HashSet<string>();
         private readonly HashSet<string> addedDevices = new HashSet<string>();
         private int cloudId = 20000;
         private uint seqn = 1;
@@ -141,9 +141,9 @@ namespace SOLNOTEC.Devices
                     cloudTimer = new SOLNOTECTimer(cloudTimeout, 30, false, false);
                     startMqtt();
                     startListener();
-                    foreach (RoborockVacuum v0 in snapshot())
+                    foreach (RoborockVacuum vacuum in snapshot())
                     {
-                        if (v0.info.ip.Length > 0) pingDevice(v0);
+                        if (vacuum.info.ip.Length > 0) pingDevice(vacuum);
                     }
                     startPolling();
                     return true;
@@ -247,21 +247,21 @@ namespace SOLNOTEC.Devices
         {
             onConsole?.Invoke("pingDevice " + vacuum.Name + " ip:" + vacuum.info.ip);
             if (disposed) return;
-            RoborockLocal ping;
+            RoborockLocal link;
             lock (_dictl)
             {
-                if (!local.TryGetValue(vacuum.duid, out ping))
+                if (!local.TryGetValue(vacuum.duid, out link))
                 {
-                    ping = new RoborockLocal(vacuum.info.localKey);
-                    ping.onConsole = this.onConsole;
-                    ping.onException = this.onException;
-                    ping.onReady = delegate (Boolean r) { if (r) ThreadPool.QueueUserWorkItem(delegate { pollDevice(vacuum, true); }); };
-                    ping.onPush = delegate (JObject values) { pushValues(vacuum, values); };
-                    this.local[vacuum.duid] = ping;
+                    link = new RoborockLocal(vacuum.info.localKey);
+                    link.onConsole = this.onConsole;
+                    link.onException = this.onException;
+                    link.onReady = delegate (Boolean r) { if (r) ThreadPool.QueueUserWorkItem(delegate { pollDevice(vacuum, true); }); };
+                    link.onPush = delegate (JObject values) { pushValues(vacuum, values); };
+                    this.local[vacuum.duid] = link;
                 }
             }
             vacuum.Address = vacuum.info.ip;
-            ping.Link(vacuum.info.ip);
+            link.Link(vacuum.info.ip);
         }
 
         private RoborockLocal localSession(RoborockVacuum vacuum)
@@ -333,7 +333,7 @@ namespace SOLNOTEC.Devices
         {
             onConsole?.Invoke("mqttReady");
             foreach (RoborockVacuum v in snapshot()) mqtt?.Subscribe(cloud.topicOut(v.duid), 0);
-            ThreadPool.QueueUserWorkItem(pageDiscovery);
+            ThreadPool.QueueUserWorkItem(cloudDiscovery);
         }
 
         private void mqttClosed(string why)
@@ -421,15 +421,15 @@ namespace SOLNOTEC.Devices
                 id = ++cloudId;
                 uint t = (uint)DateTimeOffset.UtcNow.ToUnixTimeSeconds();
                 JObject rpc = new JObject { { "id", id }, { "method", method }, { "params", JToken.FromObject(parameters ?? new object[0]) } };
-                JObject jsonl = new JObject { { "dps", new JObject { { RoborockFrame.pRpcRequest.ToString(), rpc.ToString(Formatting.None) } } }, { "t", t } };
+                JObject envelope = new JObject { { "dps", new JObject { { RoborockFrame.pRpcRequest.ToString(), rpc.ToString(Formatting.None) } } }, { "t", t } };
                 RoborockFrame frame = new RoborockFrame
                 {
                     version = RoborockFrame.cV1,
                     seq = ++seqn,
-                    random = nextrandom(),
+                    random = nextRandom(),
                     timestamp = t,
                     protocol = RoborockFrame.pRpcRequest,
-                    payload = Encoding.UTF8.GetBytes(jsonl.ToString(Formatting.None))
+                    payload = Encoding.UTF8.GetBytes(envelope.ToString(Formatting.None))
                 };
                 body = codec.encode(frame, false);
                 pendingIds.Add(id);
@@ -479,18 +479,18 @@ namespace SOLNOTEC.Devices
 
         /// <summary>Call one method on a vacuum: over its local session when there is one,
         /// otherwise through the cloud. An answer that carries an error gives null.</summary>
-        public Newtonsoft.Json.Linq.JToken send(RoborockVacuum vacuum, string method, object parameters)
+        public JToken send(RoborockVacuum vacuum, string method, object parameters)
         {
             onConsole?.Invoke("send " + vacuum.Name + " method:" + method);
-            RoborockLocal l0 = localSession(vacuum);
-            Newtonsoft.Json.Linq.JToken t = l0 != null ? l0.rpc(method, parameters) : sendCloud(vacuum, method, parameters);
-            Newtonsoft.Json.Linq.JObject echo = t as Newtonsoft.Json.Linq.JObject;
-            if (echo != null && echo["error"] != null)
+            RoborockLocal link = localSession(vacuum);
+            JToken answer = link != null ? link.rpc(method, parameters) : sendCloud(vacuum, method, parameters);
+            JObject reply = answer as JObject;
+            if (reply != null && reply["error"] != null)
             {
-                onConsole?.Invoke(String.Format("{0} {1} -> {2}", vacuum.Name, method, echo["error"]));
+                onConsole?.Invoke(String.Format("{0} {1} -> {2}", vacuum.Name, method, reply["error"]));
                 return null;
             }
-            return t;
+            return answer;
         }
 
         /// <summary>Read one vacuum’s status; its rooms and consumables too on a full read or when
@@ -501,8 +501,8 @@ namespace SOLNOTEC.Devices
             try
             {
                 bool finished = vacuum.status == SOLNOTECApplianceStatus.finished;
-                JToken t3k = send(vacuum, RoborockInfo.get_status, null);
-                if (t3k == null)
+                JToken status = send(vacuum, RoborockInfo.get_status, null);
+                if (status == null)
                 {
                     if (vacuum.isAvailable && localSession(vacuum) == null && !isMqttReady)
                     {
@@ -511,7 +511,7 @@ namespace SOLNOTEC.Devices
                     }
                     return;
                 }
-                vacuum.apply(t3k);
+                vacuum.apply(status);
 
                 if (full || (!finished && vacuum.status == SOLNOTECApplianceStatus.finished))
                 {
@@ -548,7 +548,7 @@ namespace SOLNOTEC.Devices
                 if (changed) onUpdate?.Invoke(vacuum);
                 lock (_dictl)
                 {
-                    if (!loadingMaps.Add(vacuum.duid)) return;
+                    if (!pushedDevices.Add(vacuum.duid)) return;
                 }
                 ThreadPool.QueueUserWorkItem(delegate { announceDevice(vacuum); });
             }
@@ -578,10 +578,10 @@ namespace SOLNOTEC.Devices
         }
 
         /// <summary>A random non-negative 31-bit value.</summary>
-        private static uint nextrandom()
+        private static uint nextRandom()
         {
             byte[] b = new byte[4];
-            using (RandomNumberGenerator gxb = RandomNumberGenerator.Create()) gxb.GetBytes(b);
+            using (RandomNumberGenerator rng = RandomNumberGenerator.Create()) rng.GetBytes(b);
             return RoborockCodec.read32(b, 0) & 0x7FFFFFFF;
         }
 
@@ -620,7 +620,7 @@ namespace SOLNOTEC.Devices
             pingDevice(vacuum);
         }
 
-        private void pageDiscovery(object state)
+        private void cloudDiscovery(object state)
         {
             foreach (RoborockVacuum v in snapshot())
             {
