@@ -152,7 +152,7 @@ namespace SOLNOTEC.Devices
                 JObject verify = getJson(baseUrl, "/api/v3/app/user/verifyCode", null)
                              ?? getJson(baseUrl, "/api/v3/app/verifyCode", null);
                 string phoneHash = RoborockCodec.text(verify?["data"]?["phoneHash"]) ?? "YOUR_PHONE_HASH";
-                string phoneSalt = RoborockCodec.text(verify == null ? null : verify["data"]?["salt"]) ?? "YOUR_PHONE_SALT";
+                string phoneSalt = RoborockCodec.text(verify?["data"]?["salt"]) ?? "YOUR_PHONE_SALT";
 
                 var extra = appHeaders();
                 extra["x-mercy-sk"]  = clientId;
@@ -170,16 +170,16 @@ namespace SOLNOTEC.Devices
                 });
                 if (((int?)login?["code"]).GetValueOrDefault() != 200) return fail(login, "sign in");
 
-                JToken d = login["data"];
-                JToken user = d["user"];
+                JToken data = login["data"];
+                JToken user = data["user"];
                 session.baseUrl = baseUrl;
-                session.token   = RoborockCodec.text(d["token"])          ?? string.Empty;
-                session.u = RoborockCodec.text(user != null ? user["uid"] : null)         ?? string.Empty;
-                session.s = RoborockCodec.text(user != null ? user["rruid"] : null)      ?? string.Empty;
-                session.h = RoborockCodec.text(user != null ? user["region"] : null)       ?? string.Empty;
-                session.k = RoborockCodec.text(user != null ? user["nonce"] : null)  ?? string.Empty;
-                session.api  = RoborockCodec.text(user != null ? user["rriot"]?["u"] : null)  ?? string.Empty;
-                session.mqtt = RoborockCodec.text(user != null ? user["rriot"]?["r"] : null)  ?? string.Empty;
+                session.token   = RoborockCodec.text(data["token"])          ?? string.Empty;
+                session.u = RoborockCodec.text(user?["uid"]) ?? string.Empty;
+                session.s = RoborockCodec.text(user?["rruid"]) ?? string.Empty;
+                session.h = RoborockCodec.text(user?["region"]) ?? string.Empty;
+                session.k = RoborockCodec.text(user?["nonce"]) ?? string.Empty;
+                session.api  = RoborockCodec.text(user?["rriot"]?["u"]) ?? string.Empty;
+                session.mqtt = RoborockCodec.text(user?["rriot"]?["r"]) ?? string.Empty;
                 // Resetting the read time makes the next readHome fetch fresh data for the new
                 // login.
                 homeReadUtc = DateTime.MinValue;
@@ -249,8 +249,8 @@ namespace SOLNOTEC.Devices
                     info.name          = RoborockCodec.text(entry["name"]) ?? string.Empty;
                     info.localKey      = RoborockCodec.text(entry["localKey"]) ?? string.Empty;
                     info.pv            = RoborockCodec.text(entry["pv"]) ?? RoborockFrame.cV1;
-                    info.model         = RoborockCodec.text(product != null ? product["model"] : null) ?? string.Empty;
-                    info.productName   = RoborockCodec.text(product != null ? product["name"]  : null) ?? string.Empty;
+                    info.model         = RoborockCodec.text(product?["model"]) ?? string.Empty;
+                    info.productName   = RoborockCodec.text(product?["name"]) ?? string.Empty;
                     info.serialNumber  = RoborockCodec.text(entry["sN"]) ?? string.Empty;
                     info.firmware      = RoborockCodec.text(entry["fv"]) ?? string.Empty;
                     // A device with no online flag counts as online.

@@ -67,7 +67,7 @@ namespace SOLNOTEC.Devices
         public RoborockFrame decode(byte[] data, int offset, int length) {
             // 17 bytes is the fixed header: 3 version bytes, seq, random and timestamp at 4 bytes
             // each, and 2 protocol bytes.
-            if (length < 17) return null; // header only, no body
+            if (length < 17) return null; // shorter than the header
 
             RoborockFrame frame = new RoborockFrame();
             frame.version   = Encoding.ASCII.GetString(data, offset, 3);
@@ -174,18 +174,18 @@ namespace SOLNOTEC.Devices
             try {
                 // 15 bytes is the smallest possible broadcast: an 11-byte header plus a 4-byte
                 // CRC.
-                if (data == null || data.Length < (15)) return null;
+                if (data == null || data.Length < 15) return null;
                 // Trailing 4 bytes are the CRC over everything before them.
-                if (read32(data, data.Length - (4)) != crc32(data, 0, data.Length - (4))) return null;
+                if (read32(data, data.Length - 4) != crc32(data, 0, data.Length - 4)) return null;
 
-                string version = Encoding.ASCII.GetString(data, 0, (3));
+                string version = Encoding.ASCII.GetString(data, 0, 3);
                 // The body length sits big-endian at bytes 9 and 10, and the body starts at byte
                 // 11.
-                int bodyLen = (data[9] << (8)) | data[(10)];
+                int bodyLen = (data[9] << 8) | data[10];
                 if (11 + bodyLen + 4 > data.Length) return null;
 
                 byte[] body = new byte[bodyLen];
-                Buffer.BlockCopy(data, (11), body, 0, bodyLen);
+                Buffer.BlockCopy(data, 11, body, 0, bodyLen);
 
                 byte[] json;
                 if (version == RoborockFrame.cA01) {
@@ -258,9 +258,9 @@ namespace SOLNOTEC.Devices
         }
 
         public static uint read32(byte[] data, int offset) {
-            return ((uint)data[offset] << (24)) |
-                   ((uint)data[offset + 1] << (16)) |
-                   ((uint)data[offset + 2] << (8)) |
+            return ((uint)data[offset] << 24) |
+                   ((uint)data[offset + 1] << 16) |
+                   ((uint)data[offset + 2] << 8) |
                    data[offset + 3];
         }
 
@@ -269,7 +269,7 @@ namespace SOLNOTEC.Devices
             // For "123456789" this yields 0xCBF43926, the standard IEEE check value.
             uint crc = 0xFFFFFFFF;
             for (int i = offset; i < offset + length; i++)
-                crc = crcTable[(int)((crc ^ data[i]) & 0xFF)] ^ (crc >> (8));
+                crc = crcTable[(int)((crc ^ data[i]) & 0xFF)] ^ (crc >> 8);
             return crc ^ 0xFFFFFFFF;
         }
 

@@ -175,7 +175,7 @@ namespace SOLNOTEC.Devices
                 // When no version answers, the link is torn down and scheduled for disposal.
                 this.dropStale();
             }
-            catch (System.Exception e) { this.onException?.Invoke("local connect", e); }
+            catch (Exception e) { this.onException?.Invoke("local connect", e); }
         }
 
         private void handleDisconnected() {
@@ -202,7 +202,7 @@ namespace SOLNOTEC.Devices
 
                 // The stream is 4-byte big-endian length plus frame. The loop handles several
                 // frames in one chunk.
-                while (this.rxBuffer.Count >= (4)) {
+                while (this.rxBuffer.Count >= 4) {
                     byte[] all = this.rxBuffer.ToArray();
                     int length = (int) RoborockCodec.read32(all, 0);
                     // A length over 64 KiB (or negative, top bit set) means the stream is out of
@@ -210,11 +210,11 @@ namespace SOLNOTEC.Devices
                     if (length > 65536 || length < 0) { this.rxBuffer.Clear(); return; } // desynced, drop everything
 
                     // Partial frame: wait for more bytes.
-                    if (all.Length < (4 + length)) return;
+                    if (all.Length < 4 + length) return;
 
                     // Bytes are consumed before decoding, so a frame that fails CRC or decryption
                     // is skipped, not retried.
-                    this.rxBuffer.RemoveRange(0, (4 + length));
+                    this.rxBuffer.RemoveRange(0, 4 + length);
                     // handleFrame runs inside the sync lock, which is what guards its access to
                     // pending and responses.
                     this.handleFrame(this.codec.decode(all, 4, length));
@@ -261,7 +261,7 @@ namespace SOLNOTEC.Devices
                     ThreadPool.QueueUserWorkItem(delegate { push(dps); });
                 }
             }
-            catch (System.Exception e) { this.onException?.Invoke("local decode", e); }
+            catch (Exception e) { this.onException?.Invoke("local decode", e); }
         }
 
         private RoborockFrame makeFrame(int protocol, byte[] payload) {
@@ -328,7 +328,7 @@ namespace SOLNOTEC.Devices
             byte[] buffer = new byte[4];
             using (var rng = System.Security.Cryptography.RandomNumberGenerator.Create()) { rng.GetBytes(buffer); }
             // Masked to 31 bits so the value stays non-negative when read as a signed int.
-            return RoborockCodec.read32(buffer, 0) & (0x7FFFFFFF); // positive
+            return RoborockCodec.read32(buffer, 0) & 0x7FFFFFFF; // positive
         }
 
         private void closeLink() {

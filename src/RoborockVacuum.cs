@@ -205,7 +205,6 @@ namespace SOLNOTEC.Devices
         private void assignSeconds(int value) { secondsCleaned = value; }
         
         public Dictionary<string, int> consumables { get; private set; } = new Dictionary<string, int>();
-        private void assignConsumables(Dictionary<string, int> value) { consumables = value; }
 
         public RoborockVacuum(RoborockDeviceInfo info)
         {

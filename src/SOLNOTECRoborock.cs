@@ -49,7 +49,6 @@ namespace SOLNOTEC.Devices
 
         private Dictionary<string, RoborockVacuum> devices = new Dictionary<string, RoborockVacuum>();
         public Dictionary<string, RoborockVacuum> Devices { get { return devices; } }
-        private void setDevices(Dictionary<string, RoborockVacuum> value) { devices = value; }
 
         private bool refused = false;
         public bool wasRefused { get { return refused; } }
@@ -386,15 +385,15 @@ namespace SOLNOTEC.Devices
                 if (frame == null || frame.payload == null || frame.payload.Length == 0) return;
                 JObject body = JObject.Parse(Encoding.UTF8.GetString(frame.payload))["dps"] as JObject;
                 if (body == null) return;
-                object jsonl = RoborockCodec.text(body[RoborockFrame.pRpcResponse.ToString()]);   // an rpc reply embedded as a JSON string under "102"
-                if (jsonl != null)
+                string reply = RoborockCodec.text(body[RoborockFrame.pRpcResponse.ToString()]);   // an rpc reply embedded as a JSON string under "102"
+                if (reply != null)
                 {
-                    JObject inner = JObject.Parse((string)jsonl);
+                    JObject inner = JObject.Parse(reply);
                     int id = (int?)inner["id"] ?? 0;
                     lock (_dictl)
                     {
                         if (pendingIds.Contains(id))
-                            pending[id] = inner["result"] ?? (JToken)new JObject { { "error", inner["error"] } };
+                            pending[id] = inner["result"] ?? new JObject { { "error", inner["error"] } };
                     }
                     pendingSignal.Set();
                     return;
@@ -534,8 +533,7 @@ namespace SOLNOTEC.Devices
             {
                 if (!addedDevices.Remove(vacuum.duid)) return;      // once, and not for a device that existed before the run
             }
-            Action<SOLNOTECBaseDevice> added = onAdd;
-            if (added != null) added(vacuum);
+            onAdd?.Invoke(vacuum);
         }
 
         /// <summary>Apply one push; the first push of a vacuum also queues its announcement.</summary>
