@@ -432,8 +432,8 @@ namespace SOLNOTEC.Devices
 
         private void updateState()
         {
-            string key;
-            string stateText = stateNames.TryGetValue(stateCode, out key) ? key : stateCode < 0 ? string.Empty : string.Format(sStateFormat, stateCode);
+            string name;
+            string stateText = stateNames.TryGetValue(stateCode, out name) ? name : stateCode < 0 ? string.Empty : string.Format(sStateFormat, stateCode);
             // "Running" covers the cleaning states from isCleaning plus 6, 15, 26 and 6310. States
             // 22, 23 and 25 count as running only while inCleaning is nonzero.
             var running = isCleaning(stateCode) || stateCode == 6 || stateCode == 15 || stateCode == 26 || stateCode == 6310 || inCleaning != 0 && (stateCode == 22 || stateCode == 23 || stateCode == 25);
@@ -448,7 +448,7 @@ namespace SOLNOTEC.Devices
             else { status = SOLNOTECApplianceStatus.idle; }
             // Error text replaces the state text only in state 12, and only for error codes found
             // in errorNames.
-            statusText = errorCode != 0 && stateCode == 12 && errorNames.TryGetValue(errorCode, out key) ? sErrorPrefix + key : stateText;
+            statusText = errorCode != 0 && stateCode == 12 && errorNames.TryGetValue(errorCode, out name) ? sErrorPrefix + name : stateText;
             hasCycle = true;
             // The phase texts take priority over the program name: inCleaning 3 or state 18 first,
             // then inCleaning 2 or state 17.
